@@ -36,6 +36,7 @@ static class TestSetup
         string text = process.StandardOutput.ReadToEnd();
         process.WaitForExit();
         Assert.Equal(0, process.ExitCode);
-        return text.Split('\f').Take(text.Split('\f').Length - 1).ToArray();
+        string[] pages = text.Split('\f');
+        return pages.Take(pages.Length - 1).ToArray();
     }
 }
