@@ -240,6 +240,7 @@ public class CoreWebView2
 
     object? OnPost(string webMessageAsJson)
     {
+        if (!Settings.IsWebMessageEnabled) return null;
         string source = page.Url;
         owner.BeginInvoke(new Action(() =>
             WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs(source, webMessageAsJson))));
